@@ -146,8 +146,13 @@ public class DownloadViewTests {
     }
 
     [Fact]
-    public void UploadWithoutADeviceFailsAndRescans() {
+    public void FailedUploadsReportAndRescan() {
         using (DownloadView view = Open("2047:0200")) {
+            // 0x100000 lies past the device's 20-bit memory
+            Choose(view, "radioButton4", FirmwareFile("@FFFE\r\n00 44\r\n@100000\r\n01\r\nq\r\n"));
+            Assert.EndsWith("Programming failed at address 0x100000\r\n", Upload(view));
+            Assert.True(Get<Button>(view, "btnUpgrade").Enabled);
+            Choose(view, "radioButton1");
             Environment.SetEnvironmentVariable("BSL_USB_DEVICES", null);
             Assert.Equal("Starting\r\nUnable to open the USB2ANY device\r\n", Upload(view));
             Assert.Equal(NoDevice, Get<Label>(view, "labelNumOfDevices").Text);
