@@ -88,6 +88,13 @@ public class DownloadViewTests {
             DeviceChange(view, 0x8000);
             Assert.Equal(" 1 USB2ANY device is ready ", Get<Label>(view, "labelNumOfDevices").Text);
             Assert.True(Get<Button>(view, "btnUpgrade").Enabled);
+            // A device that arrives during an upload is counted once the upload is done
+            Environment.SetEnvironmentVariable("BSL_USB_DEVICES", "2047:0200,2047:0200");
+            Call(view, "btnUpgrade_MouseClick", view, null);
+            DeviceChange(view, 0x8000);
+            Assert.Contains("Firmware upload done in ", Get<TextBox>(view, "statusBox").Text);
+            Assert.Equal(" 2 USB2ANY devices are ready ", Get<Label>(view, "labelNumOfDevices").Text);
+            Assert.True(Get<Button>(view, "btnUpgrade").Enabled);
             Environment.SetEnvironmentVariable("BSL_USB_DEVICES", null);
             DeviceChange(view, 0x8004);
             Assert.Equal(NoDevice, Get<Label>(view, "labelNumOfDevices").Text);

@@ -392,7 +392,8 @@ namespace BSL_USB_GUI {
         }
 
         private void backgroundWorker1_RunWorkerCompleted(object __unnamed000, System.ComponentModel.RunWorkerCompletedEventArgs e) {
-            if (e.Error == null && !e.Cancelled && !Convert.ToBoolean(e.Result.ToString())) {
+            if ((e.Error == null && !e.Cancelled && !Convert.ToBoolean(e.Result.ToString())) || (scanDeviceAgain && !backgroundWorkerCheckDevice.IsBusy)) {
+                scanDeviceAgain = false;
                 backgroundWorkerCheckDevice.RunWorkerAsync();
             }
         }
