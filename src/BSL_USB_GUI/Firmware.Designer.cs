@@ -384,14 +384,14 @@ namespace BSL_USB_GUI {
             }
         }
 
-        private void backgroundWorker1_ProgressChanged(object __unnamed000, System.ComponentModel.ProgressChangedEventArgs e) {
+        private void backgroundWorker1_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e) {
             progressBar.Value = e.ProgressPercentage;
             if (!e.UserState.ToString().Equals("")) {
                 statusBox.AppendText(e.UserState.ToString());
             }
         }
 
-        private void backgroundWorker1_RunWorkerCompleted(object __unnamed000, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+        private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
             if ((e.Error == null && !e.Cancelled && !Convert.ToBoolean(e.Result.ToString())) || (scanDeviceAgain && !backgroundWorkerCheckDevice.IsBusy)) {
                 scanDeviceAgain = false;
                 backgroundWorkerCheckDevice.RunWorkerAsync();
@@ -403,7 +403,7 @@ namespace BSL_USB_GUI {
             e.Result = result;
         }
 
-        private void backgroundWorkerCheckDevice_RunWorkerCompleted(object __unnamed000, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+        private void backgroundWorkerCheckDevice_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
             string text = null;
             if (e.Error == null && !e.Cancelled) {
                 numberOfUSBDevicesConnected = Convert.ToUInt32(e.Result.ToString());
