@@ -11,9 +11,8 @@ namespace BSL_USB_GUI {
         public Firmware() {
         }
         private void ReleaseComponents() {
-            System.ComponentModel.Container container = components;
-            if (container != null) {
-                container.Dispose();
+            if (components != null) {
+                components.Dispose();
             }
         }
 
@@ -72,11 +71,7 @@ namespace BSL_USB_GUI {
             string defaultFwVersion = resources.GetString("DEFAULT_FW_VERSION");
             radioButton1.Text = "Default Firmware version (v" + defaultFwVersion + ")";
             System.Reflection.AssemblyName assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName();
-            int major = assemblyName.Version.Major;
-            int minor = assemblyName.Version.Minor;
-            int build = assemblyName.Version.Build;
-            string separator = ".";
-            this.Text = this.Text + major + separator + minor + separator + build;
+            this.Text = this.Text + assemblyName.Version.Major + "." + assemblyName.Version.Minor + "." + assemblyName.Version.Build;
             InitializeBackgroundWorker();
         }
 
@@ -94,9 +89,8 @@ namespace BSL_USB_GUI {
 
         private void ReleaseResources() {
             UnRegisterUSBDevice();
-            System.ComponentModel.Container container = components;
-            if (container != null) {
-                container.Dispose();
+            if (components != null) {
+                components.Dispose();
             }
         }
 
@@ -314,10 +308,8 @@ namespace BSL_USB_GUI {
         /// </summary>
         private void InitializeVidPidFirmware() {
             ComponentResourceManager resources = new ComponentResourceManager(typeof(Firmware));
-            myVID = resources.GetString("VID");
-            myVID = padHexStringValue(myVID);
-            myPID = resources.GetString("PID");
-            myPID = padHexStringValue(myPID);
+            myVID = padHexStringValue(resources.GetString("VID"));
+            myPID = padHexStringValue(resources.GetString("PID"));
         }
 
         private string padHexStringValue(string hexString) {
@@ -399,8 +391,7 @@ namespace BSL_USB_GUI {
         }
 
         private void backgroundWorkerCheckDevice_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e) {
-            uint result = BSL_NumOfUSBDevices(Convert.ToUInt16(myVID.Replace("0x", ""), 16), Convert.ToUInt16(myPID.Replace("0x", ""), 16));
-            e.Result = result;
+            e.Result = BSL_NumOfUSBDevices(Convert.ToUInt16(myVID.Replace("0x", ""), 16), Convert.ToUInt16(myPID.Replace("0x", ""), 16));
         }
 
         private void backgroundWorkerCheckDevice_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
@@ -438,8 +429,7 @@ namespace BSL_USB_GUI {
         /// <param name="e"></param>
         protected override unsafe void OnHandleCreated(EventArgs e) {
             base.OnHandleCreated(e);
-            IntPtr value = this.Handle;
-            if (RegisterUSBDevice(value.ToPointer()) == 0) {
+            if (RegisterUSBDevice(this.Handle.ToPointer()) == 0) {
                 backgroundWorkerCheckDevice.RunWorkerAsync();
             }
             else {
@@ -461,8 +451,7 @@ namespace BSL_USB_GUI {
         private void ParseMessages(ref System.Windows.Forms.Message m) {
             if (m.Msg == USBmsg_DeviceChange)
             {
-                int wdev = m.WParam.ToInt32();
-                switch (wdev)
+                switch (m.WParam.ToInt32())
                 {
                     case USBmsg_Arrival:   //Device arrived
                         if (!backgroundWorker1.IsBusy && !backgroundWorkerCheckDevice.IsBusy)
@@ -491,8 +480,7 @@ namespace BSL_USB_GUI {
 
         private void btnBrowse_MouseClick(object sender, System.Windows.Forms.MouseEventArgs e) {
             if (openFileDialogBrowse.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                string filename = openFileDialogBrowse.FileName;
-                filenameTextBox.Text = filename;
+                filenameTextBox.Text = openFileDialogBrowse.FileName;
             }
         }
 
